@@ -59,6 +59,11 @@ public sealed class PatcherOptions
     /// that factory.
     /// </summary>
     public int BufferSize { get; set; } = 81920;
+    /// <summary>
+    /// Sent as the "v" query of every download, so raising it makes caching servers serve fresh
+    /// copies.
+    /// </summary>
+    public string CacheBufferVersion { get; set; } = "1";
 }
 
 public sealed class WindowOptions

@@ -7,7 +7,7 @@ public static class LayoutMigrationService
 {
     /// <summary>
     /// Returns layout JSON at schema version 1. Throws InvalidDataException when the root is not an
-    /// object or the version is greater than 1.
+    /// object, the version is not an integer or the version is greater than 1.
     /// </summary>
     public static string MigrateToCurrent(string json)
     {
@@ -18,9 +18,12 @@ public static class LayoutMigrationService
             as JsonObject ?? throw new InvalidDataException("El layout debe ser un objeto JSON.");
 
         // A missing schemaVersion counts as 0, meaning an old file. Lookups are case-insensitive,
-        // so "SchemaVersion" also matches. A non-numeric value throws instead of falling back to
-        // 0.
-        int version = root["schemaVersion"]?.GetValue<int>() ?? 0;
+        // so "SchemaVersion" also matches. A value that is not an integer ("1", 1.5) is invalid
+        // data instead of falling back to 0, so the loader falls back like for any bad file.
+        var versionNode = root["schemaVersion"];
+        int version = 0;
+        if (versionNode is not null && !(versionNode is JsonValue versionValue && versionValue.TryGetValue(out version)))
+            throw new InvalidDataException("El layout debe indicar schemaVersion como número entero.");
         // Files from a newer schema are rejected rather than partly read, so unknown fields are
         // never silently lost.
         if (version > 1)

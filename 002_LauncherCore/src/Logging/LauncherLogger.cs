@@ -63,19 +63,21 @@ public sealed class LauncherLogger : ILauncherLogger
 
     private static string Redact(string value)
     {
-        // Each key is masked only at its first occurrence; a second "token=" in the same message
-        // keeps its value.
+        // Every occurrence of each key is masked; the search resumes after the inserted mask.
         var keys = new[] { "token=", "password=", "passwd=", "secret=", "apikey=", "api_key=" };
         foreach (var key in keys)
         {
             var index = value.IndexOf(key, StringComparison.OrdinalIgnoreCase);
-            if (index < 0) continue;
-            var start = index + key.Length;
-            // The value ends at the next '&', space or line break, or at the end of the string.
-            // For example, "a?token=xyz&b=1" becomes "a?token=[REDACTADO]&b=1".
-            var end = value.IndexOfAny(['&', ' ', '\r', '\n'], start);
-            if (end < 0) end = value.Length;
-            value = value[..start] + "[REDACTADO]" + value[end..];
+            while (index >= 0)
+            {
+                var start = index + key.Length;
+                // The value ends at the next '&', space or line break, or at the end of the string.
+                // For example, "a?token=xyz&b=1" becomes "a?token=[REDACTADO]&b=1".
+                var end = value.IndexOfAny(['&', ' ', '\r', '\n'], start);
+                if (end < 0) end = value.Length;
+                value = value[..start] + "[REDACTADO]" + value[end..];
+                index = value.IndexOf(key, start + "[REDACTADO]".Length, StringComparison.OrdinalIgnoreCase);
+            }
         }
         return value;
     }

@@ -41,12 +41,12 @@ public static class UpdateFileFilter
     /// to one.
     /// </summary>
     public static IReadOnlyList<string> ParsePatterns(string text) =>
-        (text ?? string.Empty).Split(['\r', '\n', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Where(pattern => !string.IsNullOrWhiteSpace(pattern) && !pattern.StartsWith('#')).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+        (text ?? string.Empty).Split(['\r', '\n', ';'], StringSplitOptions.RemoveEmptyEntries).Select(pattern => pattern.Trim()).Where(pattern => !string.IsNullOrWhiteSpace(pattern) && !pattern.StartsWith('#')).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
 
     private static bool WildcardMatch(string value, string pattern)
     {
         // Only '*' and '?' are wildcards; every other character, including '.', matches literally.
-        string regex = "^" + System.Text.RegularExpressions.Regex.Escape(pattern).Replace("\\*", ".*", StringComparison.Ordinal).Replace("\\?", ".", StringComparison.Ordinal) + "$";
+        string regex = "^" + System.Text.RegularExpressions.Regex.Escape(pattern).Replace("\\*", ".*").Replace("\\?", ".") + "$";
         return System.Text.RegularExpressions.Regex.IsMatch(value, regex, System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1));
     }
 

@@ -27,23 +27,15 @@ public sealed class UpdatePackageBuilder
         if (fullOutput.StartsWith(fullSource, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("La salida no puede estar dentro de la carpeta origen.");
         Directory.CreateDirectory(fullOutput);
         // Ordinal, case-insensitive sorting gives the same file order and manifest on every run.
-        string[] files = Directory.EnumerateFiles(fullSource, "*", SearchOption.AllDirectories)
-            .Where(path => !UpdateFileFilter.IsExcluded(Path.GetRelativePath(fullSource, path), exclusionPatterns)).OrderBy(path => path, StringComparer.OrdinalIgnoreCase).ToArray();
+        string[] files = ListFiles(fullSource, exclusionPatterns);
         var entries = new List<ManifestEntry>(files.Length);
         for (int index = 0; index < files.Length; index++)
         {
             cancellationToken.ThrowIfCancellationRequested();
             string file = files[index];
-            string relative = Path.GetRelativePath(fullSource, file);
-            // Throws on the first unsafe relative path; archives already written stay in the
-            // output folder.
-            if (!SafePathValidator.IsSafeRelativePath(relative)) throw new InvalidDataException($"La ruta '{relative}' no es segura.");
-            var info = new FileInfo(file);
-            string crc = await Crc32.ComputeFileAsync(file, cancellationToken).ConfigureAwait(false);
-            string? hash = includeSha256
-                ? await HashService.ComputeSha256Async(file, cancellationToken).ConfigureAwait(false)
-                : null;
-            entries.Add(new ManifestEntry(relative, crc, info.Length, hash));
+            var entry = await CreateEntryAsync(fullSource, file, includeSha256, cancellationToken).ConfigureAwait(false);
+            string relative = entry.RelativePath;
+            entries.Add(entry);
             // Each file gets its own archive at the same relative path with ".rar" appended.
             string artifact = SafePathValidator.ResolveUnderRoot(fullOutput, relative + ".rar");
             Directory.CreateDirectory(Path.GetDirectoryName(artifact)!);
@@ -56,5 +48,23 @@ public sealed class UpdatePackageBuilder
         // no manifest.
         await File.WriteAllTextAsync(SafePathValidator.ResolveUnderRoot(fullOutput, "ListaPatch.txt"), ManifestParser.Serialize(entries, includeSha256), cancellationToken).ConfigureAwait(false);
         return entries;
+    }
+
+    internal static string[] ListFiles(string fullSource, IEnumerable<string> exclusionPatterns) =>
+        Directory.EnumerateFiles(fullSource, "*", SearchOption.AllDirectories)
+            .Where(path => !UpdateFileFilter.IsExcluded(Path.GetRelativePath(fullSource, path), exclusionPatterns)).OrderBy(path => path, StringComparer.OrdinalIgnoreCase).ToArray();
+
+    internal static async Task<ManifestEntry> CreateEntryAsync(string fullSource, string file, bool includeSha256, CancellationToken cancellationToken)
+    {
+        string relative = Path.GetRelativePath(fullSource, file);
+        // Throws on the first unsafe relative path; archives already written stay in the
+        // output folder.
+        if (!SafePathValidator.IsSafeRelativePath(relative)) throw new InvalidDataException($"La ruta '{relative}' no es segura.");
+        var info = new FileInfo(file);
+        string crc = await Crc32.ComputeFileAsync(file, cancellationToken).ConfigureAwait(false);
+        string? hash = includeSha256
+            ? await HashService.ComputeSha256Async(file, cancellationToken).ConfigureAwait(false)
+            : null;
+        return new ManifestEntry(relative, crc, info.Length, hash);
     }
 }

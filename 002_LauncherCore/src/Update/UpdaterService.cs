@@ -290,7 +290,9 @@ private async Task<long?> DownloadUpdateNumberAsync(CancellationToken cancellati
         {
             try
             {
-                var uri = BuildDownloadUri(_settings.DownloadBaseUrl, entry.RelativePath, _settings.Patcher.CacheBufferVersion);
+                // In archive mode the server publishes each file as its archive, named as ApplyAsync saves it.
+                var remotePath = _settings.Patcher.DirectFiles ? entry.RelativePath : entry.RelativePath + _settings.Patcher.ArchiveExtension;
+                var uri = BuildDownloadUri(_settings.BaseDownloadUrl, remotePath, _settings.Patcher.CacheBufferVersion);
                 await _logger.InfoAsync("Descargando " + uri, cancellationToken).ConfigureAwait(false);
                 using var request = new HttpRequestMessage(HttpMethod.Get, uri);
                 request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true, NoStore = true };
@@ -298,11 +300,11 @@ private async Task<long?> DownloadUpdateNumberAsync(CancellationToken cancellati
                 // in memory.
                 using var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
                 response.EnsureSuccessStatusCode();
-                await using var input = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
+                using var input = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
                 // FileMode.Create truncates, so a retry starts from an empty file rather than
                 // appending to a partial one.
-                await using var output = new FileStream(destination, FileMode.Create, FileAccess.Write, FileShare.None, _settings.BufferSize, FileOptions.SequentialScan);
-                var buffer = new byte[_settings.BufferSize];
+                using var output = new FileStream(destination, FileMode.Create, FileAccess.Write, FileShare.None, _settings.Patcher.BufferSize, FileOptions.SequentialScan);
+                var buffer = new byte[_settings.Patcher.BufferSize];
                 long current = 0;
                 var sw = Stopwatch.StartNew();
                 int read;
