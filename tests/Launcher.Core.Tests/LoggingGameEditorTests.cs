@@ -30,6 +30,7 @@ public sealed class LoggingGameEditorTests
     }
 
     [Fact]
+    [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
     public async Task GameStartsInItsFolderWithItsArgumentsAndBadExecutablesAreRefused()
     {
         using var game = new TempFolder();

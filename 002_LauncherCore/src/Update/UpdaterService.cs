@@ -290,7 +290,8 @@ private async Task<long?> DownloadUpdateNumberAsync(CancellationToken cancellati
         {
             try
             {
-                // In archive mode the server publishes each file as its archive, named as ApplyAsync saves it.
+                // In archive mode the server publishes each file as its archive, under the name
+                // ApplyAsync saves it as.
                 var remotePath = _settings.Patcher.DirectFiles ? entry.RelativePath : entry.RelativePath + _settings.Patcher.ArchiveExtension;
                 var uri = BuildDownloadUri(_settings.BaseDownloadUrl, remotePath, _settings.Patcher.CacheBufferVersion);
                 await _logger.InfoAsync("Descargando " + uri, cancellationToken).ConfigureAwait(false);
