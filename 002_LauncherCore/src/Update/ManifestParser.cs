@@ -38,11 +38,11 @@ public static class ManifestParser
     public static IReadOnlyList<ManifestEntry> Parse(string text)
     {
         var entries = new List<ManifestEntry>();
-        var lines = text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries);
+        var lines = text.Split('\n');
         for (var index = 0; index < lines.Length; index++)
         {
             if (string.IsNullOrWhiteSpace(lines[index])) continue;
-            var fields = lines[index].Split([Separator], 4);
+            var fields = lines[index].TrimEnd('\r').Split([Separator], 4);
             if (fields.Length != 4
                 || fields[0].Length == 0
                 || !long.TryParse(fields[1], NumberStyles.None, CultureInfo.InvariantCulture, out var size)
