@@ -14,7 +14,7 @@ public sealed class UpdaterTests
         return entries;
     }
 
-    private static UpdaterService Updater(TempFolder client, FolderHandler handler, LauncherSettings? settings = null, IUpdateStateStore? store = null) =>
+    private static UpdaterService Updater(TempFolder client, HttpMessageHandler handler, LauncherSettings? settings = null, IUpdateStateStore? store = null) =>
         new(client.Path, settings ?? TestSettings.Create(), new HttpClient(handler), new ZipArchives(), new NullLauncherLogger(), store);
 
     [Fact]
@@ -43,6 +43,44 @@ public sealed class UpdaterTests
 
         store.UpdateNumber = null;
         Assert.False((await updater.CheckAsync()).HasUpdates);
+    }
+
+    [Fact]
+    public async Task ADownloadCutOffMidBodyIsRetried()
+    {
+        using var server = new TempFolder();
+        using var client = new TempFolder();
+        server.Write("Main.exe", "main v2");
+        await PublishAsync(server);
+        var settings = TestSettings.Create();
+        settings.RetryCount = 1;
+        var updater = Updater(client, new DropFirstBodyHandler(server.Path, "Main.exe"), settings);
+
+        await updater.ApplyAsync(await updater.CheckAsync());
+
+        Assert.Equal("main v2", client.Read("Main.exe"));
+    }
+
+    /// <summary>
+    /// Serves the folder, but the first body of the named file breaks off after a few bytes, as a
+    /// dropped connection does.
+    /// </summary>
+    private sealed class DropFirstBodyHandler(string folder, string fileName) : DelegatingHandler(new FolderHandler(folder))
+    {
+        private bool _dropped;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            if (_dropped || !request.RequestUri!.AbsolutePath.EndsWith(fileName)) return base.SendAsync(request, cancellationToken);
+            _dropped = true;
+            return Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StreamContent(new CutOffStream()) });
+        }
+    }
+
+    private sealed class CutOffStream() : MemoryStream("main"u8.ToArray())
+    {
+        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default) =>
+            Position == 0 ? await base.ReadAsync(buffer, cancellationToken) : throw new IOException("Conexión interrumpida.");
     }
 
     [Fact]

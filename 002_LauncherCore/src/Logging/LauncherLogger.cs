@@ -36,7 +36,17 @@ public sealed class LauncherLogger : ILauncherLogger
             .AppendLine($"64-bit process: {Environment.Is64BitProcess}")
             .AppendLine($"Timestamp UTC: {DateTimeOffset.UtcNow:O}")
             .AppendLine();
-        if (File.Exists(_logPath)) builder.Append(await File.ReadAllTextAsync(_logPath, cancellationToken).ConfigureAwait(false));
+        // The read takes the same gate as the appends, so it never opens the file while a line is
+        // being written.
+        await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            if (File.Exists(_logPath)) builder.Append(await File.ReadAllTextAsync(_logPath, cancellationToken).ConfigureAwait(false));
+        }
+        finally
+        {
+            _gate.Release();
+        }
         return builder.ToString();
     }
 

@@ -325,7 +325,7 @@ private async Task<long?> DownloadUpdateNumberAsync(CancellationToken cancellati
                 }
                 return;
             }
-            catch (Exception exception) when ((exception is HttpRequestException or TaskCanceledException) && !cancellationToken.IsCancellationRequested)
+            catch (Exception exception) when ((exception is HttpRequestException or TaskCanceledException or IOException) && !cancellationToken.IsCancellationRequested)
             {
                 last = exception;
                 if (attempt < _settings.RetryCount)
